@@ -14,7 +14,11 @@ internal static class PelnoTixSetup
     private const string Host = "id.support-server.example";
     private const string Relay = "id.support-server.example:21117";
     private const string Key = "YOUR_SERVER_PUBLIC_KEY";
+#if STUBS
+    private const string PayloadHash = "4b6bca497ecdace0252d84ec529241c53a99428a2638b6baccb6ef891f42866f";
+#else
     private const string PayloadHash = "624fe792ab1d76b35134dab84bff97a6bcd14043ffd090a2c6a2800f77580495";
+#endif
     private static readonly string ConfigJson = "{\"host\":\"" + Host + "\",\"relay\":\"" + Relay + "\",\"api\":\"\",\"key\":\"" + Key + "\"}";
     private static readonly string LogDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelnoTix", "RustDeskSetup");
 
