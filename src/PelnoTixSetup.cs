@@ -15,7 +15,7 @@ internal static class PelnoTixSetup
     private const string Relay = "id.support-server.example:21117";
     private const string Key = "YOUR_SERVER_PUBLIC_KEY";
 #if STUBS
-    private const string PayloadHash = "4b6bca497ecdace0252d84ec529241c53a99428a2638b6baccb6ef891f42866f";
+    private const string PayloadHash = "fe3a648b03cf872bd7d56d5f1c320309cbab390e83de25221b09c4e2f4886f40";
 #else
     private const string PayloadHash = "624fe792ab1d76b35134dab84bff97a6bcd14043ffd090a2c6a2800f77580495";
 #endif
