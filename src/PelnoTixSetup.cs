@@ -54,9 +54,9 @@ internal static class PelnoTixSetup
 
         var elevated = args.Length == 1 && args[0] == "--install";
         if (!elevated && MessageBox.Show(
-            "Install RustDesk 1.5.0 and configure this computer to use id.support-server.example?" + "\n" + "\n" +
-            "Existing ID server, relay and public key settings will be replaced." + "\n" +
-            "No permanent access password will be set." + "\n" + "\n" +
+            "Install RustDesk 1.5.0 and configure this computer to use " + Host + "?\n\n" +
+            "Existing ID server, relay and public key settings will be replaced.\n" +
+            "No permanent access password will be set.\n\n" +
             "RustDesk licence: GNU AGPL v3. Source and licence: https://github.com/rustdesk/rustdesk/tree/1.5.0",
             "PelnoTix RustDesk Setup", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
         {
@@ -87,13 +87,13 @@ internal static class PelnoTixSetup
             {
                 await Task.Run(delegate { Install(status); });
                 outcome = 0;
-                MessageBox.Show(form, "RustDesk is installed and the server settings were verified." + "\n" + "\n" + "Open RustDesk from the Start menu. Wait for Ready, then connect using the other computer's RustDesk ID.", "PelnoTix RustDesk Setup", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(form, "RustDesk is installed and the server settings were verified.\n\nOpen RustDesk from the Start menu. Wait for Ready, then connect using the other computer's RustDesk ID.", "PelnoTix RustDesk Setup", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 Directory.CreateDirectory(LogDirectory);
                 File.WriteAllText(Path.Combine(LogDirectory, "setup-error.txt"), ex.ToString());
-                MessageBox.Show(form, ex.Message + "\n" + "\n" + "Logs: " + LogDirectory, "PelnoTix RustDesk Setup failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(form, ex.Message + "\n\nLogs: " + LogDirectory, "PelnoTix RustDesk Setup failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally { form.Close(); }
         };
@@ -141,7 +141,7 @@ internal static class PelnoTixSetup
         try
         {
             Extract(msi);
-            status("Installing official RustDesk 1.5.0..." + "\n" + "This may take a few minutes.");
+            status("Installing official RustDesk 1.5.0...\nThis may take a few minutes.");
             int exitCode;
             Run(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe"),
                 "/i \"" + msi + "\" /qn /norestart /L*v \"" + Path.Combine(LogDirectory, "rustdesk-msi.log") + "\"", 600000, out exitCode);
